@@ -1,0 +1,10 @@
+namespace Rensaren.Clients.Sdk.AppConnector
+{
+    static class Constants
+    {
+        /// <summary>
+        /// Delay value with no unit given here; long type.
+        /// </summary>
+        public const long HideDelay = 200;
+    }
+}
