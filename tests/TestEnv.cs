@@ -70,7 +70,7 @@ namespace Tests
 				if (!process.WaitForExit(60000))
 				{
 					process.Kill();
-					Assert.True(false, program + " did not end: a dialog is open");
+					Assert.Fail(program + " did not end: a dialog is open");
 				}
 				return process.StandardOutput.ReadToEnd();
 			}

@@ -211,8 +211,8 @@ namespace CheckDotNetVersion
 
             try
             {
-                // GetRegistryLocalMachineString returns "Cannot resolve" when the key is missing,
-                // which is non-empty and so passes the check below as if it were a product name.
+                // GetRegistryLocalMachineString returns null when the key or the value is
+                // missing, so a machine without a product name shows "Cannot resolve".
                 string productName = GetRegistryLocalMachineString(RegistryLocalMachineCurrentVersionPath, ProducrNameSubKey);
                 string csdVersion = GetRegistryLocalMachineString(RegistryLocalMachineCurrentVersionPath, CSDVersionSubKey);
 
@@ -256,7 +256,7 @@ namespace CheckDotNetVersion
 
             if (registryKey == null)
             {
-                return CannotResolve;
+                return null;
             }
 
             return (string)registryKey.GetValue(key);
