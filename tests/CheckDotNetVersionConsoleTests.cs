@@ -97,6 +97,17 @@ namespace Tests
 			Assert.Equal("YES", Provider.RequiredDotNetInstalled(out exception, log, "Tests", m_Home));
 		}
 
+		[Theory]
+		[InlineData("true", "YES")]
+		[InlineData("false", "NO")]
+		public void PromptTestingInstalledAnswerIsYesOrNo(string installed, string expected)
+		{
+			Exception exception;
+			Provider.DotNetPromptTestingFileFullPath = m_Home;
+			TestEnv.WritePromptTestingFile(m_Home, "<EnableAdvancedDotNetPromptTesting>true</EnableAdvancedDotNetPromptTesting><DotNet461Installed>" + installed + "</DotNet461Installed>");
+			Assert.Equal(expected, Provider.RequiredDotNetInstalled(out exception, Path.Combine(m_Home, "test.log"), "Tests", m_Home));
+		}
+
 		[Fact]
 		public void PromptTestingFlagsGateTheirOwnAnswers()
 		{

@@ -393,8 +393,7 @@ namespace CheckDotNetVersionConsole
 
 
         /// <summary>
-        /// Returns YES, NO or AnError; the bool testing override instead returns "True" or "False",
-        /// so callers may receive either form.
+        /// Returns YES, NO or AnError; the bool testing override answers YES or NO as well.
         /// </summary>
         internal static string RequiredDotNetInstalled(out Exception exception, string logFileName, string ownerClass, string destinationFolder)
         {
@@ -410,9 +409,9 @@ namespace CheckDotNetVersionConsole
 
             if (dotNetPromptTestingUseReturnValue.Equals(ReturnValue_YES))
             {
-                WriteToLog(logFileName, ownerClass, string.Format("\t Function: WindowsServer Step: 2 dotNetPromptTestingResult value: dotNetPromptTestingResult = {0}", dotNetPromptTestingResult));
+                WriteToLog(logFileName, ownerClass, string.Format("\t Function: RequiredDotNetInstalled Step: 2 dotNetPromptTestingResult value: dotNetPromptTestingResult = {0}", dotNetPromptTestingResult));
 
-                return dotNetPromptTestingResult.ToString();
+                return dotNetPromptTestingResult ? ReturnValue_YES : ReturnValue_NO;
             }
 
             // real testing

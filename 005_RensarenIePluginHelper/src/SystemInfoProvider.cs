@@ -416,9 +416,9 @@ namespace RensarenIePluginHelper
                                         OutputResultType.Bool).Equals(ReturnValue_YES))
             {
                 WriteToLog(logFileName, ownerClass,
-                    String.Format("\t Function: WindowsServer Step: 2 dotNetPromptTestingResult value: dotNetPromptTestingResult = {0}",
+                    String.Format("\t Function: RequiredDotNetInstalled Step: 2 dotNetPromptTestingResult value: dotNetPromptTestingResult = {0}",
                                                  dotNetPromptTestingResultBool));
-                return dotNetPromptTestingResultBool.ToString();
+                return dotNetPromptTestingResultBool ? ReturnValue_YES : ReturnValue_NO;
             }
 
             WriteToLog(logFileName, ownerClass,
