@@ -23,6 +23,15 @@ namespace Tests
 			return folder;
 		}
 
+		/// <summary>A new folder that this process takes as its application-data folders.</summary>
+		internal static string NewHome()
+		{
+			string home = NewFolder();
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+			return home;
+		}
+
 		/// <summary>Leaves NDP with one subkey: v4\Full with this Release, or none when null.</summary>
 		internal static void SeedRelease(int? release)
 		{
