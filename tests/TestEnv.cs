@@ -23,12 +23,17 @@ namespace Tests
 			return folder;
 		}
 
-		/// <summary>A new folder that this process takes as its application-data folders.</summary>
+		/// <summary>
+		/// A new folder that this process takes as its local application-data folder, with its
+		/// AppData subfolder as the roaming one and its ProgramFilesX86 subfolder as Program Files (x86).
+		/// </summary>
 		internal static string NewHome()
 		{
 			string home = NewFolder();
 			Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "AppData"));
+			Environment.SetEnvironmentVariable("ProgramFiles(x86)", Path.Combine(home, "ProgramFilesX86"));
+			Environment.SetEnvironmentVariable("PROGRAMFILES(X86)", Path.Combine(home, "ProgramFilesX86"));
 			return home;
 		}
 
@@ -44,6 +49,15 @@ namespace Tests
 		{
 			using (RegistryKey registryKey = Registry.LocalMachine.CreateSubKey(key))
 				registryKey.SetValue(name, value);
+		}
+
+		/// <summary>Creates an empty file, with its folders, and returns its path.</summary>
+		internal static string Touch(params string[] path)
+		{
+			string file = Path.Combine(path);
+			Directory.CreateDirectory(Path.GetDirectoryName(file));
+			File.WriteAllText(file, "");
+			return file;
 		}
 
 		internal static void ClearKey(string key)
