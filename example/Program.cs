@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using InstallationActiveX;
+using Rensaren.Clients.Sdk.AppConnector;
 
 namespace Example
 {
@@ -19,7 +23,14 @@ namespace Example
 				return 0;
 			}
 
+			if (verb == "connector" && args.Length == 3)
+			{
+				Connector(args[1], args[2]);
+				return 0;
+			}
+
 			Console.WriteLine("usage: Example.exe installer <rensarenVersion> <rootPattern> [<cabNumber>]");
+			Console.WriteLine("       Example.exe connector <clientPath> <portalAddress>");
 			return 1;
 		}
 
@@ -32,6 +43,63 @@ namespace Example
 			string statusFile = Path.Combine(InstallationActiveX02.GetDestinationFolderByPattern(pattern, out errorDescription), "Alrivo", "AlrivoInstallationStatus.xml");
 			Console.WriteLine(statusFile);
 			Console.WriteLine(File.Exists(statusFile) ? File.ReadAllText(statusFile) : "(no status file)");
+		}
+	
+		/// <summary>
+		/// The page's calls on the connector, with a form titled as the page for the browser window.
+		/// </summary>
+		static void Connector(string clientPath, string portalAddress)
+		{
+			const string key = "bRENSAREN";
+			const string pageTitle = "RENSAREN portal";
+
+			var shown = new ManualResetEvent(false);
+			var page = new Thread(() =>
+			{
+				var form = new Form { Text = pageTitle };
+				form.Shown += (sender, e) => shown.Set();
+				Application.Run(form);
+			});
+			page.IsBackground = true;
+			page.Start();
+			shown.WaitOne();
+
+			var connector = new WebConnector();
+			connector.ScriptCallbackObject = new ScriptFunction("ScriptCallbackObject");
+			connector.ScriptServerEventCallback = new ScriptFunction("ScriptServerEventCallback");
+
+			Print("SetParameters", connector.SetParameters(key, clientPath, "ContextCookie", "context-1", portalAddress, "60000"));
+			Print("Init", connector.Init(key, "context-1", "user", "password"));
+			Print("LoadLCrm", connector.LoadLCrm());
+			Print("LoadApplication", connector.LoadApplication("Reports;blockUI", "title=" + pageTitle + ";report=sales"));
+			Print("LoadSale", connector.LoadSale());
+			Print("LoadLAdmin", connector.LoadLAdmin());
+			connector.MyDispose(key);
+			Console.WriteLine("MyDispose: done");
+		}
+
+		static void Print(string call, GenericResult result)
+		{
+			Console.WriteLine(call + ": " + result.ToString2());
+		}
+
+		/// <summary>
+		/// A script function as the connector sees it: an object whose default member it invokes.
+		/// </summary>
+		[DefaultMember("Invoke")]
+		class ScriptFunction
+		{
+			readonly string m_Name;
+
+			public ScriptFunction(string name)
+			{
+				m_Name = name;
+			}
+
+			public void Invoke(GenericResult result)
+			{
+				Console.WriteLine(m_Name + " received: " + result.ToString2());
+			}
 		}
 	}
 }

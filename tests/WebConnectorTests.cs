@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Microsoft.Win32;
 using Rensaren.Clients.Sdk.AppConnector;
 using Xunit;
@@ -100,6 +102,38 @@ namespace Tests
 			// which MyDispose's GC.Collect starts.
 			GC.WaitForPendingFinalizers();
 			Assert.Equal("Endpoint port: 10000", m_Connector.Init(Key, "context", "user", "password").Value);
+		}
+
+		/// <summary>A script function as the connector invokes it: through its default member.</summary>
+		[DefaultMember("Invoke")]
+		public class ScriptFunction
+		{
+			public readonly List<string> Received = new List<string>();
+
+			public void Invoke(GenericResult result)
+			{
+				Received.Add(result.Value);
+			}
+		}
+
+		[Fact]
+		public void LoadCallsStartTheClientAndEndWhenItExits()
+		{
+			var serverEvents = new ScriptFunction();
+			m_Connector.ScriptServerEventCallback = serverEvents;
+			SetParameters("%debug%" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Rensaren.Clients.bRENSAREN.Shell.exe"));
+			m_Connector.Init(Key, "context", "user", "password");
+
+			GenericResult result = m_Connector.LoadLCrm();
+			Assert.Equal(23021, result.ErrorCode);
+			Assert.Equal("Could not get Callback for bRENSAREN", result.Error);
+			result = m_Connector.LoadApplication("Reports;blockUI", "title=portal;report=sales");
+			Assert.Equal(23019, result.ErrorCode);
+			Assert.Equal(new[] { "ClientProcessExited", "ClientProcessExited" }, serverEvents.Received);
+
+			// The stand-in's WinWebClient logs the port that the connector gave it.
+			string log = File.ReadAllText(Path.Combine(Path.GetTempPath(), "RENSAREN_Plugin_AppConnector.log"));
+			Assert.Contains("arg = 10000", log);
 		}
 
 		[Fact]

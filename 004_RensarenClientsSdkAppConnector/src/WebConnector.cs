@@ -961,7 +961,6 @@ namespace Rensaren.Clients.Sdk.AppConnector
             }
             try
             {
-                m_RegistrationInProgress.Set();
                 int id = ((Process)sender).Id;
                 ICollection executables = m_ProcessDictionary.Values;
 
@@ -1002,6 +1001,9 @@ namespace Rensaren.Clients.Sdk.AppConnector
                 ErrorHelpers.WriteToFile(exc, false);
                 NotifyServer(response, false, exc.Message, false);
             }
+            // The waiting call goes on only after the script has the server event, so the two do
+            // not write the shared result at once.
+            m_RegistrationInProgress.Set();
             ErrorHelpers.WriteDebugToFile("ProcessExited#Exited", false);
         }
 
