@@ -29,8 +29,15 @@ namespace Example
 				return 0;
 			}
 
+			if (verb == "helper" && args.Length == 3)
+			{
+				Console.WriteLine(new RensarenIePluginHelper.RensarenIePluginHelper().DoAction(args[1], args[2]));
+				return 0;
+			}
+
 			Console.WriteLine("usage: Example.exe installer <rensarenVersion> <rootPattern> [<cabNumber>]");
 			Console.WriteLine("       Example.exe connector <clientPath> <portalAddress>");
+			Console.WriteLine("       Example.exe helper <action> <args>");
 			return 1;
 		}
 

@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 using Provider = RensarenIePluginHelper.SystemInfoProvider;
 
@@ -7,7 +9,75 @@ namespace Tests
 {
 	public class RensarenIePluginHelperTests
 	{
-		readonly string m_Home = TestEnv.NewFolder();
+		const string LocalAppData = "%LocalAppData%";
+
+		readonly string m_Home = TestEnv.NewHome();
+		readonly RensarenIePluginHelper.RensarenIePluginHelper m_Helper = new RensarenIePluginHelper.RensarenIePluginHelper();
+
+		string Alrivo
+		{
+			get { return Path.Combine(m_Home, "Alrivo"); }
+		}
+
+		[Fact]
+		public void CheckIfRequiredDotNetInstalledAnswersFromMarkerAndRegistry()
+		{
+			const string action = "CheckIfRequiredDotNetInstalled";
+			TestEnv.SeedRelease(null);
+			Assert.Equal("AnError", m_Helper.DoAction(action, LocalAppData));
+			TestEnv.SeedRelease(393295);
+			Assert.Equal("NO", m_Helper.DoAction(action, LocalAppData));
+
+			TestEnv.SeedRelease(394802);
+			Directory.CreateDirectory(Path.Combine(Alrivo, "Prerequisite"));
+			Assert.Equal("YES", m_Helper.DoAction(action, LocalAppData));
+			TestEnv.SeedRelease(null);
+			Assert.Equal("YES", m_Helper.DoAction(action, LocalAppData));
+		}
+
+		[Theory]
+		[InlineData("IsUserAdministrator", "UserAdministrator")]
+		[InlineData("IsWindowsServer", "WindowsServer")]
+		public void AdministratorAndServerAnswerFromThePromptTestingFile(string action, string element)
+		{
+			Assert.Equal("AnError", m_Helper.DoAction(action, LocalAppData));
+
+			TestEnv.WritePromptTestingFile(Alrivo, "<EnableDotNetPromptTesting>true</EnableDotNetPromptTesting><" + element + ">true</" + element + ">");
+			Assert.Equal("YES", m_Helper.DoAction(action, LocalAppData));
+			TestEnv.WritePromptTestingFile(Alrivo, "<EnableDotNetPromptTesting>true</EnableDotNetPromptTesting><" + element + ">false</" + element + ">");
+			Assert.Equal("NO", m_Helper.DoAction(action, LocalAppData));
+		}
+
+		[Fact]
+		public void PromptOpenWhileMoreThanOneConsoleRuns()
+		{
+			const string action = "IsPluginInstallPostPromptInstallDotNetOpen";
+			string console = Path.Combine(m_Home, "CheckDotNetVersionConsole");
+			File.Copy("/bin/sleep", console);
+			Process[] running = new Process[2];
+			try
+			{
+				running[0] = Process.Start(new ProcessStartInfo(console, "60") { UseShellExecute = false });
+				Assert.Equal("NO", m_Helper.DoAction(action, ""));
+				running[1] = Process.Start(new ProcessStartInfo(console, "60") { UseShellExecute = false });
+				Assert.Equal("YES", m_Helper.DoAction(action, ""));
+			}
+			finally
+			{
+				foreach (Process process in running.Where(p => p != null))
+					process.Kill();
+			}
+		}
+
+		[Theory]
+		[InlineData("Nope", "x", "WrongAction")]
+		[InlineData("IsUserAdministrator", LocalAppData + ";x", "ArgumentsError")]
+		[InlineData("IsPluginInstallPostPromptInstallDotNetOpen", "x", "ArgumentsError")]
+		[InlineData("IsWindowsServer", null, "ArgumentsError")]
+		public void WrongActionsAndArgumentsAreAnswered(string action, string args, string expected)
+		{
+			Assert.Equal(expected, m_Helper.DoAction(action, args));
+		}
 
 		[Theory]
 		[InlineData("true", "YES")]

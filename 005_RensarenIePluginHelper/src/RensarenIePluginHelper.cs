@@ -48,7 +48,7 @@ namespace RensarenIePluginHelper {
         private readonly string AlrivoSubfolder = "Alrivo";
         private readonly string ApplicationsSubfolder = "Applications";
 
-        private readonly string CheckDotNetVersionConsoleProcessName = "CheckDotNetVersionConsole.exe";
+        private readonly string CheckDotNetVersionConsoleProcessName = "CheckDotNetVersionConsole";
 
         private readonly string ClassName = "RensarenIePluginHelper";
 
