@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using Microsoft.Win32;
 using Rensaren.Clients.Sdk.AppConnector;
 using Xunit;
@@ -101,7 +103,7 @@ namespace Tests
 			// The second Init left the first handle of the session's semaphore to the finalizer,
 			// which MyDispose's GC.Collect starts.
 			GC.WaitForPendingFinalizers();
-			Assert.Equal("Endpoint port: 10000", m_Connector.Init(Key, "context", "user", "password").Value);
+			Assert.Throws<WaitHandleCannotBeOpenedException>(() => Semaphore.OpenExisting("TerminalSession" + Process.GetCurrentProcess().SessionId));
 		}
 
 		/// <summary>A script function as the connector invokes it: through its default member.</summary>
