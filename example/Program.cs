@@ -51,7 +51,7 @@ namespace Example
 			Console.WriteLine(statusFile);
 			Console.WriteLine(File.Exists(statusFile) ? File.ReadAllText(statusFile) : "(no status file)");
 		}
-	
+
 		/// <summary>
 		/// The page's calls on the connector, with a form titled as the page for the browser window.
 		/// </summary>
