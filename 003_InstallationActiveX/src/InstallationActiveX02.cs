@@ -54,7 +54,7 @@ namespace InstallationActiveX
 					case "%ProgramFiles%":
 						return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 					case "%ProgramFiles(x86)%":
-						return Environment.GetEnvironmentVariable("PROGRAMFILES(X86)");
+						return Environment.GetEnvironmentVariable("PROGRAMFILES(X86)") ?? "";
 				}
 			}
 			catch (Exception ex)
