@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 
@@ -18,7 +17,6 @@ namespace InstallationActiveX
 		private static readonly string LogFileName = "RENSAREN_Plugin_InstallationActiveX.log";
 
 		private static string m_LogFile = Path.Combine(Path.GetTempPath(), LogFileName);
-		private static bool m_LogFailed = false;
 
 		/// <summary>
 		/// The older plugin cab that the page asks for; empty when none.
@@ -68,19 +66,8 @@ namespace InstallationActiveX
 
 		internal static void WriteToLog(string msg)
 		{
-			// After the first failed write, logging stays off for the rest of the process.
-			if (m_LogFailed)
-				return;
-
-			try
-			{
-				string date = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss.fff", CultureInfo.InvariantCulture);
-				File.AppendAllText(m_LogFile, "\n " + date + "      Class: " + ClassName + " " + msg);
-			}
-			catch
-			{
-				m_LogFailed = true;
-			}
+			// The same log file as PluginsInfoProvider's, set by HandlePluginBackwardCompatibility.
+			PluginsInfoProvider.WriteToLog(ClassName, msg);
 		}
 	}
 }

@@ -282,7 +282,7 @@ namespace InstallationActiveX
 				&& rensarenVersion.CompareTo(SortedByRensarenVersionsRangePluginsInfo[index, (int)PluginsInfoColumn.RensarenVersionTo]) <= 0;
 		}
 
-		private static void WriteToLog(string className, string msg)
+		internal static void WriteToLog(string className, string msg)
 		{
 			// Logging stays off until SetLogInfo supplies a path with detailed logging enabled.
 			// After the first write failure it stays off for the rest of the process, so the write
