@@ -21,12 +21,13 @@ namespace Tests
 		}
 
 		[Theory]
-		[InlineData(ProductPath, "c0_1111/bRENSAREN/4224")]
-		[InlineData(@"c0_1111\RensarenPortalControls\4224", "c0_1111/bRENSAREN/4224")]
-		[InlineData(@"c0-1111\bRENSAREN\4224\Shell.exe", "_/bRENSAREN/4224")]
+		[InlineData(@"%LocalAppData%\" + ProductPath, "c0_1111/bRENSAREN/4224")]
+		[InlineData(@"%LocalAppData%\c0_1111\RensarenPortalControls\4224", "c0_1111/bRENSAREN/4224")]
+		[InlineData(@"%LocalAppData%\c0-1111\bRENSAREN\4224\Shell.exe", "_/bRENSAREN/4224")]
+		[InlineData(@"c0_1111\bRENSAREN\4224", "c0_1111/bRENSAREN/4224")]
 		public void ProductPathGivesCompanyAndVersion(string productPath, string expected)
 		{
-			var handler = new ComponentsDestinationHandler("", false, false, "%LocalAppData%", @"%LocalAppData%\" + productPath);
+			var handler = new ComponentsDestinationHandler("", false, false, "%LocalAppData%", productPath);
 			Assert.Equal(Path.Combine(m_Home, "Alrivo", expected), handler.BRensarenPath);
 		}
 

@@ -192,7 +192,8 @@ namespace Rensaren.Clients.Sdk.AppConnector
             //
             // So in this case - set ProgramFilesFolder = ProgramFiles(x86)
 
-            ProgramFilesFolder = ProgramFilesX86Path64in32; // C:\Program Files (x86)
+            // On a 32-bit Windows, where ProgramFiles(x86) is not set, that is Program Files itself.
+            ProgramFilesFolder = ProgramFilesX86Path64in32 ?? ProgramFilesPath; // C:\Program Files (x86)
         }
 
         private void SetDestinationFolder(string destinationRootFolderPathOrPattern,
@@ -452,13 +453,14 @@ namespace Rensaren.Clients.Sdk.AppConnector
                 {
                     return false;
                 }
-                var realService = new ServiceController(serviceName);
-                
-                // This is needed to load ServiceBase.Status, otherwise, 
-                // it will be left in the typical nonload state and throw 
-                // an exception.
-                ServiceControllerStatus status = realService.Status;                
+                using (var realService = new ServiceController(serviceName))
+                {
+                    // This is needed to load ServiceBase.Status, otherwise, 
+                    // it will be left in the typical nonload state and throw 
+                    // an exception.
+                    ServiceControllerStatus status = realService.Status;                
                     return true;
+                }
             }
             catch
             {
@@ -819,9 +821,9 @@ namespace Rensaren.Clients.Sdk.AppConnector
                     productIndex = Array.IndexOf(directories, PrinterServerProductName);
                 }
             }
-            // Index 1 is rejected as well as 0, so at least one segment must come before the
-            // company folder, as in root\c0_1111\bRENSAREN\1000.
-            if (productIndex <= 1 || productIndex >= directories.Length - 1)
+            // Index 0 is rejected, so the company folder must come before the product, as in
+            // c0_1111\bRENSAREN\1000 or root\c0_1111\bRENSAREN\1000.
+            if (productIndex < 1 || productIndex >= directories.Length - 1)
             {
                 return false;
             }

@@ -13,6 +13,6 @@ namespace Rensaren.Clients.Sdk.AppConnector
         /// <summary>
         /// E_NOINTERFACE if the caller should always regard a specified IID as being unsafe for scripting. In those cases, the test containment should be skipped and E_NOINTERFACE returned immediately.
         /// </summary>
-        E_NOINTERFACE = 0x80000004,
+        E_NOINTERFACE = 0x80004002,
     }
 }

@@ -63,6 +63,13 @@ namespace Rensaren.Clients.Sdk.AppConnector
 
         private const int m_PipePortSeed = 10000;
 
+        // The %debug% client path, which may name any file, is taken in a Debug build alone.
+#if DEBUG
+        private static readonly bool m_DebugClientPathAllowed = true;
+#else
+        private static readonly bool m_DebugClientPathAllowed = false;
+#endif
+
         const int m_PipePortSecondaryOffset = 200;
 
         string m_ContextID = null;
@@ -420,6 +427,8 @@ namespace Rensaren.Clients.Sdk.AppConnector
                     if (IsNewRequest("TerminalSession" + sessionId.Value.ToString()))
                     {
                         m_NamedPipePort = OpenNamedPipeHost(sessionId.Value);
+                        if (m_NamedPipePort == -1)
+                            throw new Exception("Could not open the WinWeb pipe host");
                         m_ProcessDictionary[key].Port = m_NamedPipePort;
                     }
                     else
@@ -466,8 +475,8 @@ namespace Rensaren.Clients.Sdk.AppConnector
 
             ErrorHelpers.WriteToLog(ClassName, "\t Function: SetParameters 3 before test if client path started with %debug%");
             string bRENSARENClientPath;
-            // if path did not start with %debug% then we add the passed path to the default folder
-            if (!clientPathWithParam.StartsWith("%debug%"))
+            // if path did not start with %debug% (or this is no Debug build) then we add the passed path to the default folder
+            if (!clientPathWithParam.StartsWith("%debug%") || !m_DebugClientPathAllowed)
             {
                 bRENSARENClientPath = string.Format("{0}\\{1}", ErrorHelpers.DestinationRootFolder, clientPathWithParam);
                 
@@ -544,6 +553,8 @@ namespace Rensaren.Clients.Sdk.AppConnector
                 ErrorHelpers.WriteDebugToFile("CreateKeepAliveTimer#initStart", false);
                 KeepAliveRequest request = new KeepAliveRequest(contextCookieName, contextCookieValue, contextDomain);
                 TimerCallback tc = new TimerCallback(request.SendRequest);
+                if (m_Timer != null)
+                    m_Timer.Dispose();
 
                 AutoResetEvent autoEvent = new AutoResetEvent(false);
 
@@ -569,7 +580,7 @@ namespace Rensaren.Clients.Sdk.AppConnector
             ErrorHelpers.WriteDebugToFile("LoadApplication#Entered#" + appActions + "#" + parameters, false);
             var actions = appActions.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
             string appName = actions[0];
-            bool shouldHaveBlockedUI = actions[1] == "blockUI";
+            bool shouldHaveBlockedUI = actions.Length > 1 && actions[1] == "blockUI";
 
             if (!m_Initialized && !m_shouldDispose)
             {
@@ -581,7 +592,7 @@ namespace Rensaren.Clients.Sdk.AppConnector
                 var parametersDictionary = new Dictionary<string, object>();
                 if (!string.IsNullOrEmpty(parameters))
                 {
-                    var splitedParameters = parameters.Split(new[] { ';' }).ToList();
+                    var splitedParameters = parameters.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList();
                     splitedParameters.ForEach(pair => parametersDictionary.Add(pair.Split(new[] { '=' })[0],
                                                                            pair.Split(new[] { '=' })[1]));
                 }

@@ -289,8 +289,10 @@ namespace Rensaren.Clients.Sdk.AppConnector
             }
 
             ErrorHelpers.WriteDebugToFile("Reconnect#Exited#NoEventRegistered#false", true);
-            // With no subscriber the timer stays stopped, and no completion handler is attached to
-            // close the host.
+            // With no subscriber the reconnect is refused, and the final close runs once the reply
+            // has been sent.
+            this.m_reconnectSuccess = false;
+            OperationContext.Current.OperationCompleted += new EventHandler(Current_OperationCompleted);
             return false;
         }
 
@@ -319,7 +321,13 @@ namespace Rensaren.Clients.Sdk.AppConnector
                 
                 ErrorHelpers.WriteDebugToFile("Current_OperationCompleted#RegisterProxy_Before", true);
                 // A new channel is needed because the old one belongs to the factory's earlier
-                // session.
+                // session; a closed factory makes none, so a new one takes its place.
+                if (winWebFactory.State == CommunicationState.Closed)
+                {
+                    winWebFactory = new DuplexChannelFactory<IWinWeb>(new InstanceContext(this), winWebFactory.Endpoint.Binding, winWebFactory.Endpoint.Address);
+                    winWebFactory.Closed += new EventHandler(winWebFactory_Closed);
+                    winWebFactory.Faulted += new EventHandler(winWebFactory_Faulted);
+                }
                 m_Proxy = this.winWebFactory.CreateChannel();
                 this.RegisterProxy();
                 ErrorHelpers.WriteDebugToFile("Current_OperationCompleted#RegisterProxy_After", true);

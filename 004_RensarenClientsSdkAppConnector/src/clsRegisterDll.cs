@@ -94,15 +94,14 @@ namespace Rensaren.Clients.Sdk.AppConnector
             {                                      
                 UnRegisterRegasm32Bit();
                 UnRegisterRegasm64Bit();                
-                // If either unregistration throws, base.Uninstall is skipped and only the log
-                // entry records the failure.
-                base.Uninstall(savedState);
             }
             catch (Exception ex)
             {
                 string tempFolder = Path.GetTempPath();               
                 File.AppendAllText(tempFolder + "\\RensarenClientsActivex.log", "\nError UnRegistering Rensaren.Clients.Sdk.AppConnector by Regasm : " + ex.ToString());
             }
+            // A failed unregistration is logged above; the base steps run in any case.
+            base.Uninstall(savedState);
         }
 
         /// <summary>
@@ -113,10 +112,10 @@ namespace Rensaren.Clients.Sdk.AppConnector
             // Assembly.Location is the path of this installer's own assembly, which is the library
             // being registered.
             string RensarenActiveXRuntimeLocation = typeof(clsRegisterDll).Assembly.Location;
-            // GetRuntimeDirectory ends with a separator, so regasm.exe is appended directly. The
-            // directory matches the bitness of the running process, so it is the 32-bit tool only
-            // when the installer process is 32-bit.
-            string regasm32Bit = RuntimeEnvironment.GetRuntimeDirectory() + @"regasm.exe";
+            // GetRuntimeDirectory ends with a separator, so regasm.exe is appended directly. It
+            // matches the bitness of the running process, so a 64-bit process's Framework64 folder
+            // is turned into the 32-bit Framework folder of the same version.
+            string regasm32Bit = RuntimeEnvironment.GetRuntimeDirectory().Replace(@"\Framework64\", @"\Framework\") + @"regasm.exe";
             
             // When the runtime folder holds no regasm.exe, the step is skipped without a log
             // entry.
@@ -138,6 +137,7 @@ namespace Rensaren.Clients.Sdk.AppConnector
                 // Waits so the type library is no longer held before it is deleted. The exit code
                 // is not checked, so a failed unregistration still proceeds to the delete.
                 process.WaitForExit();
+                process.Dispose();
 
                 // Deletes the .tlb written next to the assembly at registration, named after the
                 // assembly file, for example AppConnector.dll giving AppConnector.tlb. File.Delete
@@ -159,8 +159,8 @@ namespace Rensaren.Clients.Sdk.AppConnector
 
             if (Directory.Exists(framework64DotNetFolder))
             {
-                // The search covers every framework version folder, and only the first match is
-                // used, so which version's regasm runs depends on the order of the search results.
+                // The search covers every framework version folder; the highest version's regasm
+                // is used, as an older one cannot read this assembly.
                 string[] regasm64BitPathes = Directory.GetFiles(framework64DotNetFolder, "regasm.exe", SearchOption.AllDirectories);
                 if (regasm64BitPathes.Count() > 0)
                 {
@@ -168,12 +168,13 @@ namespace Rensaren.Clients.Sdk.AppConnector
                     File.AppendAllText(tempFolder + "\\RensarenClientsActivex.log", "\n UnRegistering Rensaren.Clients.Sdk.AppConnector by Regasm 64Bit");
 
                     Process process = new Process();
-                    process.StartInfo.FileName = regasm64BitPathes[0];
+                    process.StartInfo.FileName = regasm64BitPathes.Max();
                     process.StartInfo.Arguments = @"/u " + "\"" + RensarenActiveXRuntimeLocation + "\"" + " /tlb /codebase";
                     process.StartInfo.Verb = "runas";
                     process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     process.Start();                    
                     process.WaitForExit();
+                    process.Dispose();
 
                     // The 32-bit pass may already have deleted this type library; the second
                     // delete is then a no-op.
@@ -188,7 +189,7 @@ namespace Rensaren.Clients.Sdk.AppConnector
         private static void RegisterRegasm32Bit()
         {
             string RensarenActiveXRuntimeLocation = typeof(clsRegisterDll).Assembly.Location;
-            string regasm32Bit = RuntimeEnvironment.GetRuntimeDirectory() + @"regasm.exe";
+            string regasm32Bit = RuntimeEnvironment.GetRuntimeDirectory().Replace(@"\Framework64\", @"\Framework\") + @"regasm.exe";
             if (File.Exists(regasm32Bit))
             {
                 string tempFolder = Path.GetTempPath();                
@@ -205,6 +206,7 @@ namespace Rensaren.Clients.Sdk.AppConnector
                 // The exit code is not read, so a regasm failure is never logged; only exceptions
                 // from starting the process reach the log.
                 process.WaitForExit();
+                process.Dispose();
             }
         }
 
@@ -226,7 +228,7 @@ namespace Rensaren.Clients.Sdk.AppConnector
                     File.AppendAllText(tempFolder + "\\RensarenClientsActivex.log", "\n Registering Rensaren.Clients.Sdk.AppConnector.dll by Regasm 64Bit");
 
                     Process process = new Process();
-                    process.StartInfo.FileName = regasm64BitPathes[0];
+                    process.StartInfo.FileName = regasm64BitPathes.Max();
                     // Running regasm from both Framework and Framework64 writes the registration
                     // into both registry views, so 32-bit and 64-bit COM clients can load the
                     // library.
@@ -235,6 +237,7 @@ namespace Rensaren.Clients.Sdk.AppConnector
                     process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     process.Start();                    
                     process.WaitForExit();
+                    process.Dispose();
                 }
             }
         }
