@@ -93,6 +93,9 @@ namespace Tests
 			TestEnv.SeedRelease(393295);
 			Assert.Equal("NO", Provider.RequiredDotNetInstalled(out exception, log, "Tests", m_Home));
 			Directory.CreateDirectory(Path.GetDirectoryName(Marker));
+			TestEnv.SeedRelease(394260);
+			Assert.Equal("NO", Provider.RequiredDotNetInstalled(out exception, log, "Tests", m_Home));
+			Assert.False(File.Exists(Marker));
 			File.Create(Marker).Dispose();
 			Assert.Equal("YES", Provider.RequiredDotNetInstalled(out exception, log, "Tests", m_Home));
 		}

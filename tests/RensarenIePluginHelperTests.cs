@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using Xunit;
 using Provider = RensarenIePluginHelper.SystemInfoProvider;
 
@@ -27,6 +26,8 @@ namespace Tests
 			Assert.Equal("AnError", m_Helper.DoAction(action, LocalAppData));
 			TestEnv.SeedRelease(393295);
 			Assert.Equal("NO", m_Helper.DoAction(action, LocalAppData));
+			TestEnv.SeedRelease(394260);
+			Assert.Equal("NO", m_Helper.DoAction(action, LocalAppData));
 
 			TestEnv.SeedRelease(394802);
 			Directory.CreateDirectory(Path.Combine(Alrivo, "Prerequisite"));
@@ -49,23 +50,20 @@ namespace Tests
 		}
 
 		[Fact]
-		public void PromptOpenWhileMoreThanOneConsoleRuns()
+		public void PromptOpenWhileTheConsoleRuns()
 		{
 			const string action = "IsPluginInstallPostPromptInstallDotNetOpen";
 			string console = Path.Combine(m_Home, "CheckDotNetVersionConsole");
 			File.Copy("/bin/sleep", console);
-			Process[] running = new Process[2];
+			Assert.Equal("NO", m_Helper.DoAction(action, ""));
+			Process running = Process.Start(new ProcessStartInfo(console, "60") { UseShellExecute = false });
 			try
 			{
-				running[0] = Process.Start(new ProcessStartInfo(console, "60") { UseShellExecute = false });
-				Assert.Equal("NO", m_Helper.DoAction(action, ""));
-				running[1] = Process.Start(new ProcessStartInfo(console, "60") { UseShellExecute = false });
 				Assert.Equal("YES", m_Helper.DoAction(action, ""));
 			}
 			finally
 			{
-				foreach (Process process in running.Where(p => p != null))
-					process.Kill();
+				running.Kill();
 			}
 		}
 

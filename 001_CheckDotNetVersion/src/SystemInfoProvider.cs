@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Win32;
 using System.DirectoryServices;
+using System.Security.Principal;
 using System.Runtime.InteropServices;
 
 namespace CheckDotNetVersion
@@ -179,14 +180,16 @@ namespace CheckDotNetVersion
                 {
                     // The Members call enumerates the local Administrators group through the WinNT
                     // provider.
+                    WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
                     foreach (object member in (System.Collections.IEnumerable)directoryEntry.Invoke("Members", new object[0]))
                     {
                         using (DirectoryEntry memberEntry = new DirectoryEntry(member))
                         {
-                            // Compares only the account name, case-insensitively, without the
-                            // domain, so a same-named account from another domain also counts as a
-                            // match; members added only through a nested group are not found.
-                            if (memberEntry.Name.ToLower() == Environment.UserName.ToLower())
+                            // Compares the member's SID with the user's and with the user's groups,
+                            // so a same-named account from another domain is no match, and a member
+                            // group that holds the user is.
+                            SecurityIdentifier memberSid = new SecurityIdentifier((byte[])memberEntry.Properties["objectSid"].Value, 0);
+                            if (memberSid.Equals(currentUser.User) || currentUser.Groups.Contains(memberSid))
                             {
                                 return true.ToString();
                             }
@@ -252,14 +255,15 @@ namespace CheckDotNetVersion
 
         private static string GetRegistryLocalMachineString(string path, string key)
         {
-            RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(path);
-
-            if (registryKey == null)
+            using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(path))
             {
-                return null;
-            }
+                if (registryKey == null)
+                {
+                    return null;
+                }
 
-            return (string)registryKey.GetValue(key);
+                return (string)registryKey.GetValue(key);
+            }
         }
 
     }

@@ -271,14 +271,17 @@ namespace CheckDotNetVersionConsole
 				// the code is only known through this catch.
 				WriteToLog(ClassName, "Function: RunProcess Step: 5 EXCEPTION: " + ex.Message);
 
-				// Treat a cancelled UAC dialog as ERROR_INSTALL_USEREXIT
-				if (ex.Message.Contains(OperationCancelledByUserException))
+				// Treat a cancelled UAC dialog as ERROR_INSTALL_USEREXIT; its error code 1223
+				// (ERROR_CANCELLED) tells it apart in any language of the message.
+				if (ex.Message.Contains(OperationCancelledByUserException) ||
+					(ex is System.ComponentModel.Win32Exception && ((System.ComponentModel.Win32Exception)ex).NativeErrorCode == 1223))
 				{
 					WriteToLog(ClassName, "Function: RunProcess Step: 6 exception occurs due cancelling installation by user in admin credentials dialog");
 
 					ProcessFinished((int)MsiexecErrorCodes.ERROR_INSTALL_USEREXIT);
 				}
 			}
+			process.Dispose();
 		}
 
 		private static void ProcessFinished(int exitCode)

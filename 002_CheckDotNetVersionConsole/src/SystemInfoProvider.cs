@@ -299,14 +299,16 @@ namespace CheckDotNetVersionConsole
 
                 using (var userAdministratorsGroup = new DirectoryEntry("WinNT://./Administrators,group"))
                 {
-                    // Matches on account name only, ignoring domain, and only direct members of
-                    // the local Administrators group; membership through nested groups is not
-                    // seen.
+                    // Matches the member's SID with the user's and with the user's groups, so a
+                    // same-named account from another domain is no match, and a member group that
+                    // holds the user is.
+                    WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
                     foreach (object member in (System.Collections.IEnumerable)userAdministratorsGroup.Invoke("Members", new object[0]))
                     {
                         using (var memberEntry = new DirectoryEntry(member))
                         {
-                            if (memberEntry.Name.ToLower() == Environment.UserName.ToLower())
+                            SecurityIdentifier memberSid = new SecurityIdentifier((byte[])memberEntry.Properties["objectSid"].Value, 0);
+                            if (memberSid.Equals(currentUser.User) || currentUser.Groups.Contains(memberSid))
                             {
                                 WriteToLog(logFileName, ownerClass, "\t Function: IsUserAdministrator Step: 3 real result value: true");
                                 return true.ToString();
@@ -459,9 +461,9 @@ namespace CheckDotNetVersionConsole
 
             WriteToLog(logFileName, ownerClass, string.Format("\t Function: RequiredDotNetInstalled Step 9 latestDotNetVersion = {0} required dot net version = {1}", dotNetValue, RequiredDotNetVersion));
 
-            // Ordinal text comparison: "4.5.2" is below "4.6.1", "Version higher than 4.6.1" sorts
-            // above it, and "Cannot resolve" sorts below it, giving NO.
-            if (dotNetValue.CompareTo(RequiredDotNetVersion) < 0)
+            // Text comparison: "4.5.2" is below "4.6.1" and "Version higher than 4.6.1" sorts
+            // above it. "Cannot resolve" would sort above it too, so it gives NO before comparing.
+            if (dotNetValue.Equals(CannotResolve) || dotNetValue.CompareTo(RequiredDotNetVersion) < 0)
             {
                 WriteToLog(logFileName, ownerClass, "\t Function: RequiredDotNetInstalled Step 10 latestDotNetVersion is not equals to required dot net version");
 
@@ -493,15 +495,16 @@ namespace CheckDotNetVersionConsole
        
         private static string GetRegistryLocalMachineString(string path, string key)
         {
-            var registryKey = Registry.LocalMachine.OpenSubKey(path, false);
-
-            if (registryKey == null)
+            using (var registryKey = Registry.LocalMachine.OpenSubKey(path, false))
             {
-                return CannotResolve;
-            }
+                if (registryKey == null)
+                {
+                    return CannotResolve;
+                }
 
-            // A missing value returns null, and a non-string value makes the cast throw.
-            return (string)registryKey.GetValue(key);
+                // A missing value returns null, and a non-string value makes the cast throw.
+                return (string)registryKey.GetValue(key);
+            }
         }
 
         private static string GetExceptionMessage(Exception exception)

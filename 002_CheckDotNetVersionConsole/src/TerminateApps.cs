@@ -185,19 +185,19 @@ namespace CheckDotNetVersionConsole
             {
                 // ProcessId is an integer, so the WQL text cannot be altered through it.
                 string wmiQueryString = string.Format("select CommandLine from Win32_Process where ProcessId={0}", processId);
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(wmiQueryString);
-
-                ManagementObjectCollection results = searcher.Get();
-
-                foreach (ManagementObject mo in results)
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(wmiQueryString))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    if (mo["CommandLine"] != null && mo["CommandLine"].ToString().Length > 0)
+                    foreach (ManagementObject mo in results)
                     {
-                        return mo["CommandLine"].ToString();
-                    }
+                        if (mo["CommandLine"] != null && mo["CommandLine"].ToString().Length > 0)
+                        {
+                            return mo["CommandLine"].ToString();
+                        }
 
+                    }
+                    return string.Empty;
                 }
-                return string.Empty;
             }
             catch
             {

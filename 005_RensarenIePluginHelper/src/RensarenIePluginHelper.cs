@@ -171,7 +171,7 @@ namespace RensarenIePluginHelper {
             try {
                 Process[] processes = Process.GetProcessesByName(processName);
 
-                return processes != null && processes.Length > 1;
+                return processes != null && processes.Length > 0;
             } catch {
                 return false;
             }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.DirectoryServices;
+using System.Security.Principal;
 using Microsoft.Win32;
 using System.Linq.Expressions;
 using System.Xml.Linq;
@@ -301,14 +302,16 @@ namespace RensarenIePluginHelper
                 // means the local machine.
                 using (DirectoryEntry localAdmins = new DirectoryEntry("WinNT://./Administrators,group"))
                 {
+                    WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
                     foreach (object member in (IEnumerable)localAdmins.Invoke("Members", new object[0]))
                     {
                         using (DirectoryEntry memberEntry = new DirectoryEntry(member))
                         {
-                            // Names are compared case-insensitively without domain, so a
-                            // same-named account from another domain also matches; membership
-                            // through a nested group is not seen.
-                            if (memberEntry.Name.ToLower() == System.Environment.UserName.ToLower())
+                            // The member's SID is compared with the user's and with the user's
+                            // groups, so a same-named account from another domain does not match,
+                            // and a member group that holds the user does.
+                            SecurityIdentifier memberSid = new SecurityIdentifier((byte[])memberEntry.Properties["objectSid"].Value, 0);
+                            if (memberSid.Equals(currentUser.User) || currentUser.Groups.Contains(memberSid))
                             {
                                 WriteToLog(logFileName, ownerClass,
                                     "\t Function: IsUserAdministrator Step: 3 real result value: true");                               
@@ -463,11 +466,11 @@ namespace RensarenIePluginHelper
             WriteToLog(logFileName, ownerClass,
                 String.Format("\t Function: RequiredDotNetInstalled Step 9 latestDotNetVersion = {0} required dot net version = {1}",
                                             latestDotNetVersion, RequiredDotNetVersion));
-            // This is an ordinal string comparison, not a version comparison: "4.6.1" passes,
-            // "4.5.2" fails, and "Version higher than 4.6.1" passes only because 'V' sorts after
-            // '4'. "Cannot resolve" also sorts after "4.6.1", so an unresolved version without an
-            // exception counts as installed.
-            if (latestDotNetVersion.CompareTo(RequiredDotNetVersion) < 0)
+            // This is a string comparison, not a version comparison: "4.6.1" passes, "4.5.2" fails,
+            // and "Version higher than 4.6.1" passes only because 'V' sorts after '4'. "Cannot
+            // resolve" would sort after "4.6.1" too, so an unresolved version counts as not
+            // installed before the comparison.
+            if (latestDotNetVersion.Equals(CannotResolve) || latestDotNetVersion.CompareTo(RequiredDotNetVersion) < 0)
             {
                 WriteToLog(logFileName, ownerClass,
                     "\t Function: RequiredDotNetInstalled Step 10 latestDotNetVersion is not equals to required dot net version");
@@ -494,14 +497,16 @@ namespace RensarenIePluginHelper
 
         private static string GetRegistryLocalMachineString(string path, string key)
         {
-            RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path, false);
-            if (registryKey == null)
+            using (RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path, false))
             {
-                // Returns the CannotResolve text, not null, so callers see a non-empty name; a
-                // missing value still gives null.
-                return CannotResolve;
+                if (registryKey == null)
+                {
+                    // Returns the CannotResolve text, not null, so callers see a non-empty name; a
+                    // missing value still gives null.
+                    return CannotResolve;
+                }
+                return (string)registryKey.GetValue(key);
             }
-            return (string)registryKey.GetValue(key);
         }
 
         private static string GetExceptionMessage(Exception exception)
