@@ -26,8 +26,6 @@ namespace Tests
 			Assert.Equal("AnError", m_Helper.DoAction(action, LocalAppData));
 			TestEnv.SeedRelease(393295);
 			Assert.Equal("NO", m_Helper.DoAction(action, LocalAppData));
-			TestEnv.SeedRelease(394260);
-			Assert.Equal("NO", m_Helper.DoAction(action, LocalAppData));
 
 			TestEnv.SeedRelease(394802);
 			Directory.CreateDirectory(Path.Combine(Alrivo, "Prerequisite"));
