@@ -486,12 +486,10 @@ namespace Rensaren.Clients.Sdk.AppConnector
                     // referenced by the config file.
                     xmlDoc.XmlResolver = null;
                     xmlDoc.Load(pathToLocalConfig);
-                    XmlNodeList nodeList;
-                    nodeList = xmlDoc.SelectNodes(elemntPath);
+                    XmlNodeList nodeList = xmlDoc.SelectNodes(elemntPath);
                     // A missing element or attribute throws here, and the catch turns that into an
                     // empty string.
-                    var value = nodeList[0].Attributes[elementName].Value;
-                    return value;
+                    return nodeList[0].Attributes[elementName].Value;
                 }
                 catch
                 {
@@ -641,27 +639,27 @@ namespace Rensaren.Clients.Sdk.AppConnector
 		/// <summary>
         /// Checks if bRENSAREN and/or Controls are installed in LocalAppData or ProgramFlies, and sets the components destination root folder accordingly
         /// </summary>
-        private void SetRensarenComponentsDestinationRootFolder(string bRensarenRelativeRelativePath, string controlsFileRelativePath, string printerServerFileRelativePath)
+        private void SetRensarenComponentsDestinationRootFolder(string bRensarenFileRelativePath, string controlsFileRelativePath, string printerServerFileRelativePath)
         {
             WriteToLog(ClassName, "Function: SetRensarenComponentsDestinationRootFolder 1 --- Entry ---");
 
             // All these RelativePathFilesFullPath are for CheckUp only
             // build them from main folder and relative file path (just to be tidy)            
-            var bRensarenHashCodeRelativeRelativePath = bRensarenRelativeRelativePath + PathSeparator + RensarenComponentsHashCodeFilePathLastEntries;
+            var bRensarenHashCodeFileRelativePath = bRensarenFileRelativePath + PathSeparator + RensarenComponentsHashCodeFilePathLastEntries;
             var controlsHashCodeFileRelativePath = controlsFileRelativePath + PathSeparator + RensarenComponentsHashCodeFilePathLastEntries;
             var printerServerHashCodeFileRelativePath = printerServerFileRelativePath + PathSeparator + RensarenComponentsHashCodeFilePathLastEntries;
             
             WriteToLog(ClassName, "Function: SetDestinationFolder 1" +
-                "\n\t\t bRensarenHashCodeRelativeRelativePath = " + bRensarenHashCodeRelativeRelativePath +
+                "\n\t\t bRensarenHashCodeFileRelativePath = " + bRensarenHashCodeFileRelativePath +
                 "\n\t\t controlsHashCodeFileRelativePath = " + controlsHashCodeFileRelativePath +
                 "\n\t\t printerServerHashCodeFileRelativePath = " + printerServerHashCodeFileRelativePath);
 
-            var programFilesRensarenToolmax = ProgramFilesFolder + PathSeparator + ProgramFilesApplicationsFolder;
-            var localRensarenToolmax = LocalAppDataPath + PathSeparator + LocalApplicationsFolder;
+            var programFilesRensarenApplications = ProgramFilesFolder + PathSeparator + ProgramFilesApplicationsFolder;
+            var localRensarenApplications = LocalAppDataPath + PathSeparator + LocalApplicationsFolder;
 
-            bool componentsInstalledInProgramFiles = RensarenComponentsInstalledInFolder(programFilesRensarenToolmax, bRensarenHashCodeRelativeRelativePath, controlsHashCodeFileRelativePath, printerServerHashCodeFileRelativePath);
+            bool componentsInstalledInProgramFiles = RensarenComponentsInstalledInFolder(programFilesRensarenApplications, bRensarenHashCodeFileRelativePath, controlsHashCodeFileRelativePath, printerServerHashCodeFileRelativePath);
             // The local check is logged but does not affect the decision below.
-            bool componentsInstalledInLocal = RensarenComponentsInstalledInFolder(localRensarenToolmax, bRensarenHashCodeRelativeRelativePath, controlsHashCodeFileRelativePath, printerServerHashCodeFileRelativePath);
+            bool componentsInstalledInLocal = RensarenComponentsInstalledInFolder(localRensarenApplications, bRensarenHashCodeFileRelativePath, controlsHashCodeFileRelativePath, printerServerHashCodeFileRelativePath);
 
             WriteToLog(ClassName, "Function: SetRensarenComponentsDestinationRootFolder 2" +
                     "\n\t\t componentsInstalledInProgramFiles = " + componentsInstalledInProgramFiles.ToString() +
@@ -831,14 +829,14 @@ namespace Rensaren.Clients.Sdk.AppConnector
             int intVersion;
             if (!int.TryParse(rensarenVersion, out intVersion))
                 return false;
-            string compinyNoAndVersion = directories[productIndex - 1];
-            string[] compinyNoAndVersionAssambled = compinyNoAndVersion.Split('_');
+            string companyNameAndNumber = directories[productIndex - 1];
+            string[] companyNameAndNumberParts = companyNameAndNumber.Split('_');
             // A company name containing an underscore splits into more than two parts and is
             // rejected.
-            if (compinyNoAndVersionAssambled.Length != 2)
+            if (companyNameAndNumberParts.Length != 2)
                 return false;
-            companyName = compinyNoAndVersionAssambled[0];
-            companyNumber = compinyNoAndVersionAssambled[1];
+            companyName = companyNameAndNumberParts[0];
+            companyNumber = companyNameAndNumberParts[1];
             int intNumber;
             if (!int.TryParse(companyNumber, out intNumber))
                 return false;

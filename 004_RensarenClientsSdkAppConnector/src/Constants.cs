@@ -3,7 +3,7 @@ namespace Rensaren.Clients.Sdk.AppConnector
     static class Constants
     {
         /// <summary>
-        /// Delay value with no unit given here; long type.
+        /// Delay value, with no unit stated; long type.
         /// </summary>
         public const long HideDelay = 200;
     }

@@ -82,7 +82,6 @@ namespace Rensaren.Clients.Sdk.AppConnector
 
         int m_LongOperationWorkingTimeOut = 86400000;
 
-        int temp = 0;
         int m_NamedPipePort = m_PipePortSeed;
 
         public delegate void NotifyHostEvent(GenericResult genResult);
@@ -325,19 +324,17 @@ namespace Rensaren.Clients.Sdk.AppConnector
 
         private void CloseClients(string exe)
         {
-            Process browser = null;
+            Process clientProcess = null;
             try
             {
-                ICollection executables = m_ProcessDictionary.Values;
-
-                 browser = m_ProcessDictionary[exe].ExeProcess;
-                 int procId = Process.GetProcessById(browser.Id).Id;
+                 clientProcess = m_ProcessDictionary[exe].ExeProcess;
+                 int procId = Process.GetProcessById(clientProcess.Id).Id;
                 m_ProcessDictionary.Remove(exe);
-                browser.Close();
+                clientProcess.Close();
                 if (Process.GetProcessById(procId) != null)
                     Process.GetProcessById(procId).Kill();
 
-                browser = null;
+                clientProcess = null;
                 m_Initialized = false;
             }
             catch (Exception exc)
@@ -345,7 +342,7 @@ namespace Rensaren.Clients.Sdk.AppConnector
                 ErrorHelpers.WriteToFile(exc, false);
                 try
                 {
-                    browser.Kill();
+                    clientProcess.Kill();
                 }
                 catch (Exception exc1)
                 {
@@ -1022,7 +1019,7 @@ namespace Rensaren.Clients.Sdk.AppConnector
         {
 
             ErrorHelpers.WriteDebugToFile("ChanelEndedOrFaulted#Entered", false);
-            Process browser = null;
+            Process clientProcess = null;
             try
             {
                 IWinWebCallback faultedOrClosedChannel = (IWinWebCallback)sender;
@@ -1054,13 +1051,13 @@ namespace Rensaren.Clients.Sdk.AppConnector
 
                         m_LoadedProcess.Remove(p.Path);
 
-                        browser = p.ExeProcess;
+                        clientProcess = p.ExeProcess;
                         p.ExeProcess = null;
                         p.ProcessId = 0;
                         
-                        browser.Close();
+                        clientProcess.Close();
 
-                        browser = null;
+                        clientProcess = null;
                         m_Initialized = false;
                     }
                 }
@@ -1070,7 +1067,7 @@ namespace Rensaren.Clients.Sdk.AppConnector
                 ErrorHelpers.WriteToFile(exc, false);
                 try
                 {
-                    browser.Kill();
+                    clientProcess.Kill();
                 }
                 catch (Exception exc1)
                 {
@@ -1168,19 +1165,18 @@ namespace Rensaren.Clients.Sdk.AppConnector
         [ComRegisterFunction]
         public static void RegisterClass(string regKey)
         {
-            ErrorHelpers.WriteDebugToFile("RegisterClass=" + regKey.ToString(), false);
+            ErrorHelpers.WriteDebugToFile("RegisterClass=" + regKey, false);
             // Strip off HKEY_CLASSES_ROOT\ from the passed key as I don't need it
 
-            RegistryKey key;
-            key = Registry.ClassesRoot.CreateSubKey(regKey.Substring(18) + "\\Implemented Categories\\{7DD95801-9882-11CF-9FA9-00AA006C42C4}");
-            key = Registry.ClassesRoot.CreateSubKey(regKey.Substring(18) + "\\Implemented Categories\\{7DD95802-9882-11CF-9FA9-00AA006C42C4}");
+            Registry.ClassesRoot.CreateSubKey(regKey.Substring(18) + ActiveXRegistryConstants.IMPLEMENT_CATEGORIES + ActiveXRegistryConstants.SAFE_FOR_SCRIPTING);
+            Registry.ClassesRoot.CreateSubKey(regKey.Substring(18) + ActiveXRegistryConstants.IMPLEMENT_CATEGORIES + ActiveXRegistryConstants.SAFE_FOR_INITIALIZATION);
         }
 
         [ComUnregisterFunction]
         public static void UnregisterClass(string regKey)
         {
-            Registry.ClassesRoot.DeleteSubKey(regKey.Substring(18) + "\\Implemented Categories\\{7DD95801-9882-11CF-9FA9-00AA006C42C4}");
-            Registry.ClassesRoot.DeleteSubKey(regKey.Substring(18) + "\\Implemented Categories\\{7DD95802-9882-11CF-9FA9-00AA006C42C4}");
+            Registry.ClassesRoot.DeleteSubKey(regKey.Substring(18) + ActiveXRegistryConstants.IMPLEMENT_CATEGORIES + ActiveXRegistryConstants.SAFE_FOR_SCRIPTING);
+            Registry.ClassesRoot.DeleteSubKey(regKey.Substring(18) + ActiveXRegistryConstants.IMPLEMENT_CATEGORIES + ActiveXRegistryConstants.SAFE_FOR_INITIALIZATION);
         }
 
         #endregion

@@ -104,7 +104,7 @@ namespace Rensaren.Clients.Sdk.AppConnector
                 // faulting triggers the reconnect or fault path.
                 winWebFactory.Closed += new EventHandler(winWebFactory_Closed);
                 winWebFactory.Faulted += new EventHandler(winWebFactory_Faulted);
-                ErrorHelpers.WriteDebugToFile("WinWeb Channel Factory Created, Port: " + this.port.ToString(), true);
+                ErrorHelpers.WriteDebugToFile("WinWeb Channel Factory Created, Port: " + this.port, true);
             }
             catch (Exception ex)
             {
@@ -135,7 +135,7 @@ namespace Rensaren.Clients.Sdk.AppConnector
            
             try
             {
-                this.host = new ServiceHost(this, new Uri[] { new Uri("net.pipe://localhost/WinReconnect/" + this.port.ToString()) });
+                this.host = new ServiceHost(this, new Uri[] { new Uri("net.pipe://localhost/WinReconnect/" + this.port) });
                 NetNamedPipeBinding binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
                 // A 24-hour receive timeout keeps the reconnect session from idling out while
                 // waiting.
@@ -147,8 +147,8 @@ namespace Rensaren.Clients.Sdk.AppConnector
                 host.Open();
                 // Fires once after m_closeTimeout milliseconds; Reconnect stops it if the same
                 // session returns in time.
-                closeTimer = new Timer(closeBsro, null, this.m_closeTimeout, Timeout.Infinite);
-                ErrorHelpers.WriteDebugToFile("ClientReconnect Host Started, Port: " + this.port.ToString(), true);
+                closeTimer = new Timer(ClosebRENSAREN, null, this.m_closeTimeout, Timeout.Infinite);
+                ErrorHelpers.WriteDebugToFile("ClientReconnect Host Started, Port: " + this.port, true);
             }
             catch (Exception ex)
             {
@@ -159,7 +159,7 @@ namespace Rensaren.Clients.Sdk.AppConnector
         /// <summary>
         /// Final close: stops the reconnect host and then reports the channel as closed.
         /// </summary>
-        private void closeBsro(Object sender)
+        private void ClosebRENSAREN(Object sender)
         {
             ErrorHelpers.WriteDebugToFile("ClosebRENSAREN#Entered", true);
             this.host.Close();
@@ -309,9 +309,9 @@ namespace Rensaren.Clients.Sdk.AppConnector
 
             if (!m_reconnectSuccess)
             {
-                ErrorHelpers.WriteDebugToFile("Current_OperationCompleted#closeBsro_Before", true);
-                closeBsro(this);
-                ErrorHelpers.WriteDebugToFile("Current_OperationCompleted#closeBsro_After", true);
+                ErrorHelpers.WriteDebugToFile("Current_OperationCompleted#ClosebRENSAREN_Before", true);
+                ClosebRENSAREN(this);
+                ErrorHelpers.WriteDebugToFile("Current_OperationCompleted#ClosebRENSAREN_After", true);
             }
             else
             {
