@@ -142,7 +142,7 @@ namespace RensarenIePluginHelper
                    String.Format("\t Function: GetLatestDotNetFrameworkVersion Step: 1 result value: dotNetPromptTestingResult = {0}",
                                                 dotNetPromptTestingResultString));
                // The override string is returned as given, with no check that it is a version.
-               return dotNetPromptTestingResultString.ToString();
+               return dotNetPromptTestingResultString;
            }
 
            WriteToLog(logFileName, ownerClass,
@@ -166,10 +166,10 @@ namespace RensarenIePluginHelper
             }
             if (dotNetVersion.Equals("v4"))
             {
-                RegistryKey dotNet4Versions = dotNetVersions.OpenSubKey(dotNetVersion + "\\Full", false);
+                RegistryKey dotNet4FullKey = dotNetVersions.OpenSubKey(dotNetVersion + "\\Full", false);
                 // Throws if the Full key or Release value is missing, or Release is not a DWORD;
                 // the catch returns CannotResolve.
-                Int32 dotNetRelease = (int)dotNet4Versions.GetValue(DotNetFramework4VersionRegistryString);
+                Int32 dotNetRelease = (int)dotNet4FullKey.GetValue(DotNetFramework4VersionRegistryString);
                 int length = DotNet4Versions.GetLength(0);
                 // Any release number above the last table row reports a fixed text instead of a
                 // version, so the table must stay in ascending order with its highest known
@@ -192,8 +192,8 @@ namespace RensarenIePluginHelper
             {
                 // For keys below v4, the version text is read from the Version value of that
                 // subkey.
-                RegistryKey dotNet3Versions = dotNetVersions.OpenSubKey(dotNetVersion, false);
-                return (string)dotNet3Versions.GetValue(DotNetFrameworkLower4VersionRegistryString);
+                RegistryKey dotNetVersionKey = dotNetVersions.OpenSubKey(dotNetVersion, false);
+                return (string)dotNetVersionKey.GetValue(DotNetFrameworkLower4VersionRegistryString);
             }
             
              
@@ -343,16 +343,16 @@ namespace RensarenIePluginHelper
             exception = null;
             try
             { 
-                string producerName = GetRegistryLocalMachineString(RegistryLocalMachineCurrentVersionPath, ProducrNameSubKey);
+                string productName = GetRegistryLocalMachineString(RegistryLocalMachineCurrentVersionPath, ProducrNameSubKey);
                 string csdVersion = GetRegistryLocalMachineString(RegistryLocalMachineCurrentVersionPath, CSDVersionSubKey);
 
                 // "Microsoft " is added only when the product name lacks it, and the CSD service
                 // pack text is appended with a space when present, e.g. "Windows 7 Professional"
                 // plus "Service Pack 1" gives "Microsoft Windows 7 Professional Service Pack 1".
-                if (!string.IsNullOrEmpty(producerName))
+                if (!string.IsNullOrEmpty(productName))
                 {
-                    return (producerName.StartsWith("Microsoft") ? "" : "Microsoft ")
-                         + producerName + (!string.IsNullOrEmpty(csdVersion) ? " " + csdVersion : "");
+                    return (productName.StartsWith("Microsoft") ? "" : "Microsoft ")
+                         + productName + (!string.IsNullOrEmpty(csdVersion) ? " " + csdVersion : "");
                 } 
             }
             catch (Exception ex)
@@ -366,14 +366,14 @@ namespace RensarenIePluginHelper
         {
             exception = null;
             bool dotNetPromptTestingResultBool;
-            string dotNetFresultString;
+            string dotNetPromptTestingResultString;
 
             if (UseDotNetPromptTesting(out exception,
                                        logFileName,
                                        ownerClass,
                                        SystemInfoProvider.Element_EnableDotNetPromptTesting, 
                                        out dotNetPromptTestingResultBool,
-                                       out dotNetFresultString,
+                                       out dotNetPromptTestingResultString,
                                        Element_WindowsServer,
                                        OutputResultType.Bool).Equals(ReturnValue_YES))
             {
@@ -407,14 +407,14 @@ namespace RensarenIePluginHelper
                 String.Format("\t Function: RequiredDotNetInstalled Step: 1 destinationFolder = {0}", destinationFolder));
 
             bool dotNetPromptTestingResultBool;
-            string dotNetFresultString;
+            string dotNetPromptTestingResultString;
 
             if (UseDotNetPromptTesting(out exception,
                                         logFileName,
                                         ownerClass, 
                                         SystemInfoProvider.Element_EnableAdvancedDotNetPromptTesting,
                                         out dotNetPromptTestingResultBool,
-                                        out dotNetFresultString,
+                                        out dotNetPromptTestingResultString,
                                         SystemInfoProvider.Element_DotNet461Installed,
                                         OutputResultType.Bool).Equals(ReturnValue_YES))
             {
@@ -598,7 +598,7 @@ namespace RensarenIePluginHelper
 
         private static void WriteToLog(string logFileName, string className, string msg)
         {
-            // Logging is off unless m_LogEnabled is set; no code shown here sets it.
+            // Logging is off unless m_LogEnabled is set, and nothing sets it.
             if (m_LogFailed || !m_LogEnabled)
             {
                 return;
@@ -637,10 +637,10 @@ namespace RensarenIePluginHelper
                        "\t Function: GetBoolFromConfig Step: 2 file exists");
                     XElement xmlDocument = XElement.Load(xmlFileFullPath);
 
-                    XElement xElement1 = xmlDocument.Descendants(parentElementName)
-                                                 .Select(c => c).FirstOrDefault();
+                    XElement itemElement = xmlDocument.Descendants(parentElementName)
+                                                 .FirstOrDefault();
 
-                    if (xElement1 != null)
+                    if (itemElement != null)
                     {
                         WriteToLog(logFileName, ownerClass,
                             "\t Function: GetBoolFromConfig Step: 3 parentElementName exists");
@@ -700,10 +700,10 @@ namespace RensarenIePluginHelper
                        "\t Function: GetStringFromConfig Step: 2 file exists");
                     XElement xmlDocument = XElement.Load(xmlFileFullPath);
 
-                    XElement xElement1 = xmlDocument.Descendants(parentElementName)
-                                                 .Select(c => c).FirstOrDefault();
+                    XElement itemElement = xmlDocument.Descendants(parentElementName)
+                                                 .FirstOrDefault();
 
-                    if (xElement1 != null)
+                    if (itemElement != null)
                     {
                         WriteToLog(logFileName, ownerClass,
                             "\t Function: GetStringFromConfig Step: 3 parentElementName exists");
