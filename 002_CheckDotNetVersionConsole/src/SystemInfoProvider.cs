@@ -131,7 +131,7 @@ namespace CheckDotNetVersionConsole
 
                 // On the override path this value is never null, because GetStringFromConfig
                 // returns YES only after assigning it.
-                return dotNetPromptTestingResultString.ToString();
+                return dotNetPromptTestingResultString;
             }
 
             WriteToLog(logFileName, ownerClass, "\t Function: GetLatestDotNetFrameworkVersion Step: 2 Get Real Value - not dotNetPromptTesting");
@@ -604,7 +604,7 @@ namespace CheckDotNetVersionConsole
                     {
                         parsedContent = XElement.Load(reader);
                     }
-                    itemElement = parsedContent.Descendants(parentElementName).Select(c => c).FirstOrDefault();
+                    itemElement = parsedContent.Descendants(parentElementName).FirstOrDefault();
 
                     if (itemElement != null)
                     {
@@ -664,7 +664,7 @@ namespace CheckDotNetVersionConsole
                     {
                         parsedContent = XElement.Load(reader);
                     }
-                    itemElement = parsedContent.Descendants(parentElementName).Select(c => c).FirstOrDefault();
+                    itemElement = parsedContent.Descendants(parentElementName).FirstOrDefault();
 
                     if (itemElement != null)
                     {
