@@ -211,9 +211,8 @@ namespace InstallationActiveX
 					new System.Xml.Linq.XElement("ProductVersion", ProductVersion),
 					new System.Xml.Linq.XElement("ProductFullName", ProductFullName),
 					new System.Xml.Linq.XElement("InstallationTime", DateTime.Now.ToString()),
-					new System.Xml.Linq.XElement("Status", installStatus));
-					var BackwardCompatibility = new System.Xml.Linq.XElement("BackwardCompatibility", true.ToString());
-					XmlAppend.Add(BackwardCompatibility);
+					new System.Xml.Linq.XElement("Status", installStatus),
+					new System.Xml.Linq.XElement("BackwardCompatibility", true.ToString()));
 					xmlDocument.Add(XmlAppend);
 				}
 				// The whole file is rewritten, which keeps any other products' entries intact.

@@ -1,6 +1,6 @@
 namespace CheckDotNetVersion.Properties {
     /// <summary>
-    ///   Òíèï ñòðîãî òèïèçèðîâàííîãî ðåñóðñà è ò. ä.
+    ///   Тнип строго типизированного ресурса и т. д.
     /// </summary>
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "2.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
@@ -16,7 +16,7 @@ namespace CheckDotNetVersion.Properties {
         }
         
         /// <summary>
-        ///   Âîçâðàùàåò êýøèðîâàííûé ýêçåìïëÿð ResourceManager, èñïîëüçóåìûé ýòèì êëàññîì.
+        ///   Возвращает кэшированный экземпляр ResourceManager, используемый этим классом.
         /// </summary>
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
         internal static global::System.Resources.ResourceManager ResourceManager {
@@ -30,8 +30,8 @@ namespace CheckDotNetVersion.Properties {
         }
         
         /// <summary>
-        ///   Ïåðåîïðåäåëÿåò ñâîéñòâî CurrentUICulture òåêóùåãî ïîòîêà äëÿ âñåõ
-        ///   îáðàùåíèé ðåñóðñîâ ñ ïîìîùüþ ýòîãî êëàññà ðåñóðñà ñòðîãîãî òèïà.
+        ///   Переопределяет свойство CurrentUICulture текущего потока для всех
+        ///   обращений ресурсов с помощью этого класса ресурса строгого типа.
         /// </summary>
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
         internal static global::System.Globalization.CultureInfo Culture {
